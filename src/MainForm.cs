@@ -41,7 +41,7 @@ internal class MainForm : Form
             ForeColor = Color.White,
             Font = new Font("Segoe UI", 16f, FontStyle.Bold),
         };
-        wait.Text = App.T("Ultimate Overlay Tool wordt gestartâ€¦", "Starting Ultimate Overlay Toolâ€¦");
+        wait.Text = App.T("Ultimate Overlay Tool wordt gestart…", "Starting Ultimate Overlay Tool…");
         Controls.Add(web);
         Controls.Add(wait);
         // The label covers the browser until the first navigation completes.

@@ -87,7 +87,7 @@ static class App {
             {
                 form.WindowState = FormWindowState.Minimized;
                 form.ShowInTaskbar = false;
-                form.Load += delegate { form.Hide(); };
+                form.Shown += delegate { form.Hide(); };
             }
 
             Updater.Check(background);
@@ -107,9 +107,9 @@ static class App {
 
     public static void ShowWindow()
     {
-        form.ShowInTaskbar = true;
         form.Show();
         if (form.WindowState == FormWindowState.Minimized) form.WindowState = FormWindowState.Normal;
+        form.ShowInTaskbar = true;
         form.Activate();
     }
 
@@ -152,10 +152,10 @@ static class App {
             node.ErrorDataReceived += delegate(object s, DataReceivedEventArgs e) { Log(e.Data); };
             node.BeginOutputReadLine();
             node.BeginErrorReadLine();
-            node.Exited += delegate
+            node.Exited += delegate(object s, EventArgs e)
             {
                 Log("[app] connector stopped");
-                if (!stopping) { Thread.Sleep(3000); if (!stopping) StartNode(); }
+                if (!stopping && s == node) { Thread.Sleep(3000); if (!stopping && s == node) StartNode(); }
             };
         }
         catch (Exception ex)
