@@ -123,7 +123,7 @@ public class AppTests
 
         Form.Invoke((Action)Form.Close);
         Assert.False(Form.Visible);
-        Assert.True(run.IsAlive);
+        Assert.False(run.Join(1000));
         Main("--background");
         Thread.Sleep(500);
         Assert.False(Form.Visible);
@@ -132,7 +132,7 @@ public class AppTests
 
         Main("--quit");
         Assert.True(run.Join(10000));
-        Assert.True(node.HasExited);
+        Wait(() => node.HasExited);
     }
 
     [Fact]
@@ -153,16 +153,17 @@ public class AppTests
         Wait(() => Node != first && App.PortBusy());
         Assert.Contains("[app] connector stopped", Log());
 
+        Process second = Node;
         TrayItem(2).PerformClick();
         Process restarted = Node;
-        Assert.True(first.HasExited);
+        Wait(() => second.HasExited);
         Thread.Sleep(4500);
         Assert.Same(restarted, Node);
         Assert.False(restarted.HasExited);
 
         Form.Invoke((Action)TrayItem(4).PerformClick);
         Assert.True(run.Join(10000));
-        Assert.True(restarted.HasExited);
+        Wait(() => restarted.HasExited);
     }
 
     [Fact]
