@@ -186,7 +186,6 @@ public class AppTests
         Assert.True(run.Join(10000));
         Assert.Equal("setup", File.ReadAllText(exe));
         Assert.Contains("[app] update 1.0.0.0 -> 9.9.9", Log());
-        versionJson = "{}";
     }
 
     [Fact]
