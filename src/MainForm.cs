@@ -108,7 +108,7 @@ internal class MainForm : Form
             int code = await Probe();
             if (code == 200) break;
             // NodeStarted keeps the server from being launched again on each 300 ms poll while it
-            // is still starting.
+            // is still starting, or after a start failed (the tray's Restart tries again).
             if (code == 0 && !App.NodeStarted) App.StartNode();
             // Any code other than 0 or 200, including 1 for no HTTP answer, means something else
             // holds the port, so the user is asked to close it and polling slows to 1.5 s.
@@ -136,7 +136,7 @@ internal class MainForm : Form
             var req = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + 21214 + "/favicon.ico");
             req.Method = "HEAD";
             req.Timeout = 3000;
-            using (var resp = (HttpWebResponse)await req.GetResponseAsync()) return 200;
+            using (var resp = (HttpWebResponse)await Task.Run(() => req.GetResponse())) return 200;
         }
         catch (WebException ex)
         {

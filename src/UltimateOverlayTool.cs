@@ -23,6 +23,7 @@ static class App {
     static NotifyIcon tray;
     static MainForm form;
     static volatile bool stopping = false;
+    static volatile bool failed = false;
     public static volatile bool quitting = false;
 
     public static readonly bool Nl = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "nl";
@@ -132,7 +133,7 @@ static class App {
 
     // --- the connector process ---------------------------------------------
 
-    public static bool NodeStarted { get { return node != null; } }
+    public static bool NodeStarted { get { return node != null || failed; } }
 
     public static void StartNode()
     {
@@ -160,6 +161,7 @@ static class App {
         }
         catch (Exception ex)
         {
+            failed = true;
             Log("[app] " + ex.Message);
             MessageBox.Show(T("De connector kon niet starten: ", "The connector could not start: ") + ex.Message,
                 "Ultimate Overlay Tool", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -176,8 +178,8 @@ static class App {
         {
             if (!current.HasExited)
             {
-                Process k = Process.Start(new ProcessStartInfo("taskkill", "/PID " + current.Id + " /T /F") { CreateNoWindow = true, UseShellExecute = false });
-                if (k != null) k.WaitForExit(5000);
+                using (Process k = Process.Start(new ProcessStartInfo("taskkill", "/PID " + current.Id + " /T /F") { CreateNoWindow = true, UseShellExecute = false }))
+                    if (k != null) k.WaitForExit(5000);
             }
         }
         catch { }
@@ -197,7 +199,7 @@ static class App {
     public static void Log(string line)
     {
         if (line == null) return;
-        try { if (log != null) log.WriteLine(DateTime.Now.ToString("HH:mm:ss") + "  " + line); } catch { }
+        try { if (log != null) lock (log) log.WriteLine(DateTime.Now.ToString("HH:mm:ss") + "  " + line); } catch { }
     }
 
     public static bool PortBusy()

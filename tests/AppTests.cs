@@ -138,7 +138,20 @@ public class AppTests
     [Fact]
     public void BackgroundStartLivesInTheTrayAndItsMenuWorks()
     {
-        Thread run = Start("--background");
+        // A connector that cannot start is reported once, not on each poll; Restart tries again.
+        string nodeExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "node.exe");
+        File.Move(nodeExe, nodeExe + ".off");
+        int boxes = 0;
+        new Thread(() => { while (true) {
+            foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray()) { boxes++; box.Invoke((Action)box.Close); }
+            Thread.Sleep(100); } }) { IsBackground = true }.Start();
+        Task<Thread> starting = Task.Run(() => Start("--background"));
+        Wait(() => Form != null && Form.IsHandleCreated);
+        Thread.Sleep(2000);
+        File.Move(nodeExe + ".off", nodeExe);
+        Form.Invoke((Action)TrayItem(2).PerformClick);
+        Thread run = starting.Result;
+        Assert.Equal(1, boxes);
         Assert.False(Form.Visible);
         Form.Invoke((Action)TrayItem(0).PerformClick);
         Wait(() => Form.Visible);
