@@ -142,9 +142,14 @@ public class AppTests
         string nodeExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "node.exe");
         File.Move(nodeExe, nodeExe + ".off");
         int boxes = 0;
-        new Thread(() => { while (true) {
-            foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray()) { boxes++; box.Invoke((Action)box.Close); }
-            Thread.Sleep(100); } }) { IsBackground = true }.Start();
+        new Thread(() =>
+        {
+            while (true)
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray()) { boxes++; box.Invoke((Action)box.Close); }
+                Thread.Sleep(100);
+            }
+        }) { IsBackground = true }.Start();
         Task<Thread> starting = Task.Run(() => Start("--background"));
         Wait(() => Form != null && Form.IsHandleCreated);
         Thread.Sleep(2000);
