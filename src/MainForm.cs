@@ -68,7 +68,7 @@ internal class MainForm : Form
         {
             // WebView2 keeps its profile data in a WebView2 subfolder of App.Data.
             var env = await CoreWebView2Environment.CreateAsync(null,
-                System.IO.Path.Combine(App.Data, "WebView2"));
+                Path.Combine(App.Data, "WebView2"));
             await web.EnsureCoreWebView2Async(env);
         }
         catch (Exception ex)
@@ -133,7 +133,7 @@ internal class MainForm : Form
         {
             // A HEAD request with a 3-second timeout; any successful response counts as the own
             // server.
-            var req = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + 21214 + "/favicon.ico");
+            var req = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + App.Port + "/favicon.ico");
             req.Method = "HEAD";
             req.Timeout = 3000;
             using (var resp = (HttpWebResponse)await Task.Run(() => req.GetResponse())) return 200;
