@@ -56,7 +56,7 @@ internal class MainForm : Form
             // Only an explicit quit or a Windows shutdown really closes the form; every other
             // close is cancelled.
             if (App.quitting || e.CloseReason == CloseReason.WindowsShutDown) return;
-            e.Cancel = true; // Ã—: breng het schermpje terug in de tray
+            e.Cancel = true; // ×: breng het schermpje terug in de tray
             Hide();
             App.HiddenToTray();
         };
@@ -85,7 +85,7 @@ internal class MainForm : Form
         }
 
         var core = web.CoreWebView2;
-        // De versie van DIT venster â†’ het pagina-javascript toont hem onderin het icoon-menu.
+        // De versie van DIT venster → het pagina-javascript toont hem onderin het icoon-menu.
         await core.AddScriptToExecuteOnDocumentCreatedAsync(
             "window.UOT_APP_VERSION = '" + Assembly.GetExecutingAssembly().GetName().Version.ToString(3) + "';");
         core.Settings.IsStatusBarEnabled = false;
