@@ -103,7 +103,7 @@ internal class MainForm : Form
         };
 
         // Wacht tot de lokale server antwoordt; start hem zelf als niemand op de poort zit.
-        for (var w = 0; ; w++)
+        while (true)
         {
             int code = await Probe();
             if (code == 200) break;

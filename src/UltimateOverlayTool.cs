@@ -223,7 +223,7 @@ static class Updater
     static string Field(string json, string key)
     {
         Match m = Regex.Match(json, "\"" + key + "\"\\s*:\\s*\"([^\"]*)\"");
-        return m.Success ? m.Groups[1].Value : (string)null;
+        return m.Success ? m.Groups[1].Value : null;
     }
 
     static int Cmp(Version a, Version b)
