@@ -211,12 +211,12 @@ public class AppTests
     {
         Func<Task<int>> probe = () => (Task<int>)typeof(MainForm).GetMethod("Probe", Hidden).Invoke(null, null);
         Assert.Equal(0, await probe());
-        using (Serve("http://127.0.0.1:21214/", path => null))
+        using (Serve("http://127.0.0.1:" + App.Port + "/", path => null))
         {
             Wait(App.PortBusy); // the first connection of a process can outlast PortBusy's 300 ms
             Assert.Equal(200, await probe());
         }
-        using (Serve("http://127.0.0.1:21214/", path => null, HttpStatusCode.Forbidden))
+        using (Serve("http://127.0.0.1:" + App.Port + "/", path => null, HttpStatusCode.Forbidden))
             Assert.Equal(403, await probe());
     }
 }
